@@ -7,58 +7,29 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 // Data model + JSON persistence.
-internal class Att
+internal partial class Att
 {
-    public string Name = "";
-    public string Content = "";
     public string Lang = "";
-    public long Size = -1;
 }
 
-internal class Msg
+internal partial class Msg
 {
-    public string Role = "user";
-    public string Text = "";
-    public List<Att> Atts = new List<Att>();
-
     // Non-persistent:
-    public int Top, H;
-    public int LW = -1;
-    public bool Dirty = true;
-    public Rectangle Copy;
-    public Rectangle SaveAll;             // save every code block in this message
     public int SavedCount;
     public bool SavedOk;
-    public int Born;                      // entrance animation tick (0 = no anim)
     public string RunState = "";          // "ok" or an error line - folded into the answer
-    public List<Item> Items = new List<Item>();
-    public bool Thinking;                 // model's <think> section was stripped
 }
 
 // Laid-out content. Coordinates are relative to the message left edge; x is left except for user bubbles.
-internal class Item
+internal partial class Item
 {
-    public int Kind;              // 0 text, 1 code, 2 user bubble, 3 user file attachment
-    public List<string> Lines = new List<string>();
-    public Font F;
-    public Color C;
-    public int LH;
-    public int Idx;
-    public bool Bullet;
-    public Rectangle R;
-    // Code:
-    public string Lang = "";
-    public string Name = "";      // inferred file name - drives the per-block Apply button
-    public string Code = "";
 }
 
 // One stored conversation.
-internal class Chat
+internal partial class Chat
 {
     public string Id = Guid.NewGuid().ToString("N");
-    public string Title = "";
     public string Sys = "";
-    public List<Msg> Msgs = new List<Msg>();
 }
 
 // Chat model. v1 is a lossless superset of
@@ -67,6 +38,7 @@ internal partial class Chats
 {
     private static readonly JavaScriptSerializer J = new JavaScriptSerializer();
     public string Active; public List<Chat> Items = new List<Chat>();
+    private static string Tx(object o) { return o == null ? "" : o.ToString(); }
     public Chat Find(string id)
     {
         if (id == null) return null;

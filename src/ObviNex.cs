@@ -93,14 +93,14 @@ internal static class Logo {
 }
 
 // One rendered line of chat.
-internal class Item {
+internal partial class Item {
     public int Kind; public List<string> Lines = new List<string>();
     public string Lang = ""; public string Name = "";   // code filename (guessed, or from a comment)
     public Rectangle R; public Font F; public Color C; public int LH;
     public bool Bullet; public string Code;
     public int Idx;                                     // index of the code block inside its message
 }
-internal class Msg {
+internal partial class Msg {
     public string Role; public string Text = ""; public List<Item> Items = new List<Item>();
     public int H; public int Top; public int LW = -1;
     public bool Thinking; public int Born;
@@ -110,9 +110,9 @@ internal class Msg {
     public Rectangle SaveAll;                   // save-every-code-block button
     public List<Att> Atts = new List<Att>();    // attachments
 }
-internal class Chat { public string Title = "Шинэ чат"; public List<Msg> Msgs = new List<Msg>(); }
+internal partial class Chat { public string Title = "Шинэ чат"; public List<Msg> Msgs = new List<Msg>(); }
 internal class Hot { public Rectangle R; public string Id; public Hot(Rectangle r, string id) { R = r; Id = id; } }
-internal class Att { public string Name = "", FilePath = "", Content = ""; public long Size;
+internal partial class Att { public string Name = "", FilePath = "", Content = ""; public long Size;
     public Dictionary<string, object> ToDict() { var d = new Dictionary<string, object>();
         // Stored content is capped at 200000 characters, so a saved chat can hold less than the
         // attachment originally had. Size still records the original byte count.

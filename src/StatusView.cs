@@ -11,6 +11,9 @@ using System.Linq;
 class StatusView : Surface
 {
     static readonly Font Big = new Font("Segoe UI Semibold", 19f);
+    const TextFormatFlags TkLeft = TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
+    const TextFormatFlags TkCenter = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
+    const TextFormatFlags TkNoWrap = TextFormatFlags.SingleLine;
     public List<string[]> ModelRows = new List<string[]>();
     public List<string[]> SysRows = new List<string[]>();
     public List<string[]> PermRows = new List<string[]>();
