@@ -563,16 +563,16 @@ internal class ChatView : Surface
     {
         string lab = it.Lang.Length > 0 ? it.Lang : "код";
         if (it.Name.Length > 0) lab = it.Lang.Length > 0 ? it.Name + "  ·  " + it.Lang : it.Name;
-        // A bata-* card is a capability request, not source code - label it as one.
-        bool bata = it.Lang.StartsWith("bata-", StringComparison.OrdinalIgnoreCase);
+        // An eltenix-* card is a capability request, not source code - label it as one.
+        bool bata = it.Lang.StartsWith("eltenix-", StringComparison.OrdinalIgnoreCase);
         if (bata)
         {
-            // The first line of a bata card's code is treated as its target and shown in the
+            // The first line of an eltenix-* card's code is treated as its target and shown in the
             // label.
             string target = (it.Code ?? "").Split('\n')[0].Trim();
             string tl = it.Lang.ToLowerInvariant();
-            lab = tl == "bata-file" ? "AI үйлдэл: файл үүсгэх  ·  " + target
-                : tl == "bata-open" ? "AI үйлдэл: нээх  ·  " + target
+            lab = tl == "eltenix-file" ? "AI үйлдэл: файл үүсгэх  ·  " + target
+                : tl == "eltenix-open" ? "AI үйлдэл: нээх  ·  " + target
                 : "AI үйлдэл: компьютер дээр команд ажиллуулах";
         }
         // The label takes at most half of the header. The action buttons get the rest.

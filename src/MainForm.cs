@@ -843,7 +843,7 @@ class MainForm : Form
         }
         server = proc;
 
-        int pt = port;
+        int pt = port, started = Environment.TickCount;
         Thread th = new Thread(delegate()
         {
             bool ok = false;
@@ -857,7 +857,7 @@ class MainForm : Form
                     HttpWebRequest r = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + pt + "/health");
                     r.Proxy = null; r.Timeout = 2000;
                     using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
-                        if (resp.StatusCode == HttpStatusCode.OK) { ok = true; break; }
+                        if (resp.StatusCode == HttpStatusCode.OK) { ok = true; Stats.LoadMs = Environment.TickCount - started; break; }
                 }
                 catch { }
                 System.Threading.Thread.Sleep(500);
