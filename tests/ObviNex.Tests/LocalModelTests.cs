@@ -145,7 +145,7 @@ public class LocalModelTests
             Assert.Same(chats[1], Ui.Get<Chat>(f, "cur"));
             Ui.Call(f, "OnSide", "del:1");
             Assert.Single(chats);
-            Assert.Equal(0, Ui.Get<Chat>(f, "cur").Msgs.Count);
+            Assert.Empty(Ui.Get<Chat>(f, "cur").Msgs);
         }
         finally { Ui.Close(f); }
 

@@ -49,6 +49,7 @@ static class Ui
     public static bool Handle(Func<Form, bool> match, Action act, Action<Form> handle)
     {
         bool done = false;
+        Exception fail = null;
         var tm = new System.Windows.Forms.Timer { Interval = 50 };
         tm.Tick += delegate
         {
@@ -57,13 +58,15 @@ static class Ui
                 {
                     tm.Stop();
                     done = true;
-                    handle(f);
+                    // A failed assertion closes the dialog and is rethrown once act returns.
+                    try { handle(f); } catch (Exception e) { fail = e; if (f.Visible) f.DialogResult = DialogResult.Cancel; }
                     return;
                 }
         };
         tm.Start();
         try { act(); Wait(() => done, 2000); }
         finally { tm.Stop(); tm.Dispose(); }
+        if (fail != null) throw fail;
         return done;
     }
 
