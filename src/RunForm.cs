@@ -100,9 +100,9 @@ internal class RunForm : Form {
             outBox.ForeColor = Th.CODEFG; outBox.DetectUrls = false; outBox.HideSelection = false;
             Controls.Add(outBox);
         }
-        // The top panel and divider are brought to the front so that docking lays them out above
-        // the Fill control.
-        top.BringToFront(); divp.BringToFront();
+        // The top panel and divider are sent to the back: docking lays out the back controls first,
+        // so they take the top edge and the Fill control gets the space below them.
+        divp.SendToBack(); top.SendToBack();
 
         // Closing sets cancel and also kills the process directly, so a long-running child does
         // not outlive the window.

@@ -119,7 +119,9 @@ public class ActionsTests
             RunForm run = Application.OpenForms.OfType<RunForm>().Single();
             Label status = Ui.Get<Label>(run, "status");
             Assert.True(Ui.Wait(() => status.Text.StartsWith("Амжилттай дууслаа")), status.Text);
-            Assert.True(Ui.Wait(() => Ui.Get<RichTextBox>(run, "outBox").Text == "нэг\nхоёр\n"));
+            RichTextBox output = Ui.Get<RichTextBox>(run, "outBox");
+            Assert.True(Ui.Wait(() => output.Text == "нэг\nхоёр\n"));
+            Assert.Equal(status.Parent.Bottom + 2, output.Top);      // below the top panel and its divider
             run.Close();
 
             string q = Ui.Answer(() => Ui.Call(f, "OnView", "ca:1:" + k), DialogResult.Yes);
