@@ -27,8 +27,8 @@ internal class SettingsForm : Form {
         try { Icon = Logo.MakeIcon(); } catch { }
         Skin.Apply(this);
 
-        int W = D(860), pad = D(28), gap = D(28);
-        int lw = D(380), rx = pad + lw + gap, rw = W - rx - pad;
+        int W = D(900), pad = D(28), gap = D(28);
+        int lw = D(420), rx = pad + lw + gap, rw = W - rx - pad;
         Lbl("Тохиргоо", Th.Brand, Th.FG, pad + D(54), D(23), D(500));
         Lbl("Загварын заавар, хариултын хэмжээ, харагдах байдал, AI-н эрх", Th.Small, Th.MUTED, pad + D(54), D(48), D(600));
         divY1 = D(84);

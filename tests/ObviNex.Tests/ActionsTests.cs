@@ -12,24 +12,6 @@ using Xunit;
 // Jobs 10 to 14: attachments, the code editor, code block actions, AI actions and settings.
 public class ActionsTests
 {
-    static MainForm Ready()
-    {
-        Ui.Fresh();
-        var s = new Settings(); s.Server = Ui.LlamaServer;
-        MainForm f = Ui.Start(s);
-        Ui.Call(f, "LoadModel", Ui.Model(Ui.Temp()));
-        Assert.True(Ui.Wait(() => Ui.Get<bool>(f, "ready") && !Ui.Get<bool>(f, "loading")));
-        return f;
-    }
-
-    static Msg Send(MainForm f, string text)
-    {
-        Ui.Call(f, "SendText", text);
-        Assert.True(Ui.Wait(() => !Ui.Get<bool>(f, "busy")));
-        List<Msg> msgs = Ui.Get<Chat>(f, "cur").Msgs;
-        return msgs[msgs.Count - 1];
-    }
-
     static int CodeIndex(MainForm f, int mi, int nth = 0)
     {
         List<Item> items = Ui.Get<ChatView>(f, "view").GetItems(mi);
@@ -39,7 +21,7 @@ public class ActionsTests
     [Fact]
     public void AttachedFilesTravelInFileBlocksAndTheirChipsWork()
     {
-        MainForm f = Ready();
+        MainForm f = Ui.Ready();
         try
         {
             string dir = Ui.Temp();
@@ -62,7 +44,7 @@ public class ActionsTests
             Ui.Call(comp, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, r.Right - Gfx.D(14), r.Y + r.Height / 2, 0));
             Assert.Equal(new[] { "proj/x.py", "proj/sub/y.cs" }, comp.Atts.Select(a => a.Name));
 
-            Msg reply = Send(f, "шинжил");
+            Msg reply = Ui.Send(f, "шинжил");
             Assert.Equal("<file name=\"proj/x.py\">\nprint(1)\n</file>\n<file name=\"proj/sub/y.cs\">\nclass Y {}\n</file>\n\nшинжил", reply.Text);
             Assert.Empty(comp.Atts);
             Assert.Equal(2, Ui.Get<Chat>(f, "cur").Msgs[0].Atts.Count);
@@ -79,7 +61,7 @@ public class ActionsTests
     [Fact]
     public void EditorSavesKeepingLineEndingsAndAskAiSendsTheCode()
     {
-        MainForm f = Ready();
+        MainForm f = Ui.Ready();
         try
         {
             string path = Path.Combine(Ui.Temp(), "a.py");
@@ -105,13 +87,13 @@ public class ActionsTests
     [Fact]
     public void CodeBlockRunsInRunFormAndApplyReplacesTheAttachedFileKeepingABak()
     {
-        MainForm f = Ready();
+        MainForm f = Ui.Ready();
         try
         {
             string path = Path.Combine(Ui.Temp(), "app.py");
             File.WriteAllText(path, "print(1)\r\n");
             Ui.Call(f, "AddPaths", new object[] { new[] { path } });
-            Send(f, "app.py\n```python\nprint('нэг')\nprint('хоёр')\n```");
+            Ui.Send(f, "app.py\n```python\nprint('нэг')\nprint('хоёр')\n```");
             int k = CodeIndex(f, 1);
             Assert.Equal("app.py", Ui.Get<ChatView>(f, "view").GetItem(1, k).Name);
 
@@ -155,10 +137,10 @@ public class ActionsTests
     [Fact]
     public void AiActionCardsAskForPermissionAndReachAgentRun()
     {
-        MainForm f = Ready();
+        MainForm f = Ui.Ready();
         try
         {
-            Send(f, "```eltenix-file\nnotes/a.txt\nсайн\n```\n```eltenix-open\nhttps://example.org\n```\n```python\nprint(1)\n```");
+            Ui.Send(f, "```eltenix-file\nnotes/a.txt\nсайн\n```\n```eltenix-open\nhttps://example.org\n```\n```python\nprint(1)\n```");
             ChatView view = Ui.Get<ChatView>(f, "view");
             using (var bmp = new Bitmap(view.Width, view.Height))
             using (Graphics g = Graphics.FromImage(bmp))

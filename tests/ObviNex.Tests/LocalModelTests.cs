@@ -16,15 +16,6 @@ public class LocalModelTests
         Assert.True(Ui.Wait(() => Ui.Get<bool>(f, "ready") && !Ui.Get<bool>(f, "loading")), "the model did not load: " + Ui.Get<ChatView>(f, "view").Detail);
     }
 
-    static Msg Send(MainForm f, string text)
-    {
-        Ui.Call(f, "SendText", text);
-        Assert.True(Ui.Get<bool>(f, "busy"));
-        Assert.True(Ui.Wait(() => !Ui.Get<bool>(f, "busy")));
-        List<Msg> msgs = Ui.Get<Chat>(f, "cur").Msgs;
-        return msgs[msgs.Count - 1];
-    }
-
     [Fact]
     public void StartWithoutServerShowsTheNoServerWelcome()
     {
@@ -72,7 +63,7 @@ public class LocalModelTests
             Assert.True(Stats.LoadMs > 0);
 
             long tokens = Stats.TotalTokens;
-            Msg reply = Send(f, "сайн уу, Eltenix?\n```python\nprint(1)\n```");
+            Msg reply = Ui.Send(f, "сайн уу, Eltenix?\n```python\nprint(1)\n```");
             Assert.Equal("assistant", reply.Role);
             Assert.Equal("сайн уу, Eltenix?\n```python\nprint(1)\n```", reply.Text);
             Assert.True(Stats.TotalTokens >= tokens + 3);
@@ -85,13 +76,9 @@ public class LocalModelTests
     [Fact]
     public void EscapeStopsALongReply()
     {
-        Ui.Fresh();
-        string model = Ui.Model(Ui.Temp());
-        MainForm f = Ui.Start(WithServer(Ui.LlamaServer));
+        MainForm f = Ui.Ready();
         try
         {
-            Ui.Call(f, "LoadModel", model);
-            WaitReady(f);
             string longText = string.Join(" ", Enumerable.Range(0, 400).Select(i => "үг" + i));
             Ui.Call(f, "SendText", longText);
             List<Msg> msgs = Ui.Get<Chat>(f, "cur").Msgs;
@@ -127,18 +114,14 @@ public class LocalModelTests
     [Fact]
     public void ChatsAndTheLastModelComeBackAfterARestart()
     {
-        Ui.Fresh();
-        string model = Ui.Model(Ui.Temp(), "last.gguf");
-        MainForm f = Ui.Start(WithServer(Ui.LlamaServer));
+        MainForm f = Ui.Ready("last.gguf");
         try
         {
-            Ui.Call(f, "LoadModel", model);
-            WaitReady(f);
-            Send(f, "нэг");
+            Ui.Send(f, "нэг");
             Message m = Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero);
             Assert.True((bool)Ui.Call(f, "ProcessCmdKey", m, Keys.Control | Keys.N));
-            Send(f, "хоёр");
-            Send(f, "гурав");
+            Ui.Send(f, "хоёр");
+            Ui.Send(f, "гурав");
             List<Chat> chats = Ui.Get<List<Chat>>(f, "chats");
             Assert.Equal(new[] { "хоёр", "нэг" }, chats.Select(c => c.Title));
             Ui.Call(f, "OnSide", "chat:1");
@@ -164,13 +147,9 @@ public class LocalModelTests
     [Fact]
     public void StatusPageShowsTheServerLoadTimeAndDraws()
     {
-        Ui.Fresh();
-        string model = Ui.Model(Ui.Temp());
-        MainForm f = Ui.Start(WithServer(Ui.LlamaServer));
+        MainForm f = Ui.Ready();
         try
         {
-            Ui.Call(f, "LoadModel", model);
-            WaitReady(f);
             Stats.Log("шалгалт  мөр");
             Ui.Call(f, "OnSide", "status");
             StatusView st = Ui.Get<StatusView>(f, "stat");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -120,6 +121,27 @@ static class Ui
         f.Show();
         Pump(300);
         return f;
+    }
+
+    // MainForm with the stand-in server picked and a model loaded, as after "Локал GGUF модель сонгох…".
+    public static MainForm Ready(string model = "tiny.gguf")
+    {
+        Fresh();
+        var s = new Settings(); s.Server = LlamaServer;
+        MainForm f = Start(s);
+        Call(f, "LoadModel", Model(Temp(), model));
+        Assert.True(Wait(() => Get<bool>(f, "ready") && !Get<bool>(f, "loading")), "the model did not load: " + Get<ChatView>(f, "view").Detail);
+        return f;
+    }
+
+    // Sends text as the composer does and returns the finished reply.
+    public static Msg Send(MainForm f, string text)
+    {
+        Call(f, "SendText", text);
+        Assert.True(Get<bool>(f, "busy"));
+        Assert.True(Wait(() => !Get<bool>(f, "busy")));
+        List<Msg> msgs = Get<Chat>(f, "cur").Msgs;
+        return msgs[msgs.Count - 1];
     }
 
     public static void Close(Form f)
