@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 // Хадгалсан текстийн хэсгүүдийн тэмдэгт: бодлын хэсгийн хаалт, хэрэглэгчийн мессежид залгасан prompt хэсэг.
 internal static class Scan {
@@ -13,7 +14,7 @@ internal static class Shared {
 
     /// <summary>Indexes of the markers the text contains, in table order.</summary>
     public static int[] PendingKeep(string text) {
-        System.Collections.Generic.List<int> r = new System.Collections.Generic.List<int>();
+        List<int> r = new List<int>();
         for (int i = 0; i < Pending.Length; i++)
             if ((text ?? "").IndexOf(Pending[i], StringComparison.Ordinal) >= 0) r.Add(i);
         return r.ToArray();

@@ -11,11 +11,6 @@ public class LocalModelTests
 {
     static Settings WithServer(string exe) { var s = new Settings(); s.Server = exe; return s; }
 
-    static void WaitReady(MainForm f)
-    {
-        Assert.True(Ui.Wait(() => Ui.Get<bool>(f, "ready") && !Ui.Get<bool>(f, "loading")), "the model did not load: " + Ui.Get<ChatView>(f, "view").Detail);
-    }
-
     [Fact]
     public void StartWithoutServerShowsTheNoServerWelcome()
     {
@@ -57,7 +52,7 @@ public class LocalModelTests
         {
             Assert.True(Ui.Wait(() => Ui.Get<ChatView>(f, "view").State == "nomodel"));
             Ui.Call(f, "LoadModel", model);
-            WaitReady(f);
+            Ui.WaitReady(f);
             Assert.Equal("ready", Ui.Get<ChatView>(f, "view").State);
             Assert.Equal("tiny", Ui.Get<TopBar>(f, "top").Status);
             Assert.True(Stats.LoadMs > 0);
@@ -135,7 +130,7 @@ public class LocalModelTests
         MainForm g = Ui.Start();
         try
         {
-            WaitReady(g);
+            Ui.WaitReady(g);
             Assert.Equal("last", Ui.Get<TopBar>(g, "top").Status);
             List<Chat> chats = Ui.Get<List<Chat>>(g, "chats");
             Assert.Single(chats);

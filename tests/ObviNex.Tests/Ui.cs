@@ -130,8 +130,13 @@ static class Ui
         var s = new Settings(); s.Server = LlamaServer;
         MainForm f = Start(s);
         Call(f, "LoadModel", Model(Temp(), model));
-        Assert.True(Wait(() => Get<bool>(f, "ready") && !Get<bool>(f, "loading")), "the model did not load: " + Get<ChatView>(f, "view").Detail);
+        WaitReady(f);
         return f;
+    }
+
+    public static void WaitReady(MainForm f)
+    {
+        Assert.True(Wait(() => Get<bool>(f, "ready") && !Get<bool>(f, "loading")), "the model did not load: " + Get<ChatView>(f, "view").Detail);
     }
 
     // Sends text as the composer does and returns the finished reply.
