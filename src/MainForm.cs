@@ -967,9 +967,13 @@ class MainForm : Form
                         string info = pc + "%  ·  " + CodeUtil.Size(e.BytesReceived) + " / " + CodeUtil.Size(e.TotalBytesToReceive) +
                             "  ·  " + CodeUtil.Size((long)spd) + "/с  ·  үлдсэн " +
                             Fmt.Eta((e.TotalBytesToReceive - e.BytesReceived) / Math.Max(1, spd));
-                        Stats.DlLabel = "llama.cpp";
-                        Stats.DlPercent = pc; Stats.DlInfo = info;
-                        UI(delegate { view.Progress = pc; view.SetState("downloading", info); });
+                        UI(delegate
+                        {
+                            if (!downloading) return;
+                            Stats.DlLabel = "llama.cpp";
+                            Stats.DlPercent = pc; Stats.DlInfo = info;
+                            view.Progress = pc; view.SetState("downloading", info);
+                        });
                     };
                     wc.DownloadFileCompleted += delegate(object s, AsyncCompletedEventArgs e) { fail = e.Error; done.Set(); };
                     wc.DownloadFileAsync(new Uri(url), tmp);
@@ -983,10 +987,10 @@ class MainForm : Form
                 try { File.Delete(tmp); } catch { }
             }
             catch (Exception ex) { err = ex.Message; }
-            Stats.DlPercent = -1;
             UI(delegate
             {
                 downloading = false;
+                Stats.DlPercent = -1;
                 if (err != null)
                 {
                     SetState("noserver", "");
