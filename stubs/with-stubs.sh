@@ -10,7 +10,8 @@
 # XDG_CONFIG_HOME (temp folder: Mono's trust store and the app's ApplicationData), MONO_IOMAP=all,
 # OBVINEX_STUB_DRIVE (folder of Drive files, named by id: smallfile, bigfile),
 # OBVINEX_LLAMA_SERVER (stand-in llama-server.exe), OBVINEX_STUB_LOG (the stand-in's request log),
-# PATH with a folder of NAME.exe links (python.exe, gcc.exe, …) for CodeRunner in front.
+# PATH with a folder of NAME.exe links (python.exe, gcc.exe, …) for CodeRunner in front,
+# MONO_CONFIG (Mono's config, with kernel32's GlobalMemoryStatusEx and GetSystemTimes mapped to stubs/kernel32).
 # Set WITH_STUBS_KEEP=1 to keep the temp folder afterwards.
 set -euo pipefail
 
@@ -93,6 +94,13 @@ if [ -z "$PORT" ]; then
     exit 1
 fi
 
+# ---- kernel32: Mono maps every kernel32.dll entry to its own runtime, so a copy of its config sends
+# the two calls that Sys makes to stubs/kernel32, built here with gcc.
+gcc -shared -fPIC -O2 -o "$STUB_TMP/libkernel32.so" stubs/kernel32/kernel32.c
+entry() { printf '\t\t<dllentry dll="%s" name="%s" target="%s"/>\n' "$STUB_TMP/libkernel32.so" "$1" "$1"; }
+awk -v add="$(entry GlobalMemoryStatusEx; entry GetSystemTimes)" '{ print } /<dllmap dll="i:kernel32.dll">/ { print add }' \
+    /etc/mono/config > "$STUB_TMP/mono-config"
+
 # ---- a Windows-style PATH for CodeRunner: it splits PATH at ';' and looks for NAME.exe, so a folder
 # of NAME.exe links to this machine's interpreters and compilers goes first, before ';' and ':'
 # (Mono and the shell split at ':' and still find everything else).
@@ -109,7 +117,7 @@ export PATH="$WINPATH;:$PATH"
 unset no_proxy NO_PROXY
 export http_proxy="http://127.0.0.1:$PORT" https_proxy="http://127.0.0.1:$PORT"
 export HTTP_PROXY="$http_proxy" HTTPS_PROXY="$https_proxy"
-export XDG_CONFIG_HOME="$STUB_TMP" MONO_IOMAP=all
+export XDG_CONFIG_HOME="$STUB_TMP" MONO_IOMAP=all MONO_CONFIG="$STUB_TMP/mono-config"
 export OBVINEX_STUB_DRIVE="$DRIVE" OBVINEX_LLAMA_SERVER="$LLAMA" OBVINEX_STUB_LOG="$LOG"
 
 set +e

@@ -164,4 +164,19 @@ public class LocalModelTests
         }
         finally { Ui.Close(f); }
     }
+
+    [Fact]
+    public void SysReadsThisMachinesRamAndCpuLoad()
+    {
+        double memTotal = double.Parse(File.ReadLines("/proc/meminfo").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) / 1048576;
+        double total, used; float pct;
+        Sys.Ram(out total, out used, out pct);
+        Assert.InRange(total, memTotal * 0.97, memTotal * 1.03);
+        Assert.InRange(used, 0.01, total);
+        Assert.InRange(Sys.AvailGb(), 0.01, total);
+        Sys.Cpu();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 300) { }
+        Assert.InRange(Sys.Cpu(), 0.01f, 100f);
+    }
 }
