@@ -10,7 +10,7 @@
 # XDG_CONFIG_HOME (temp folder: Mono's trust store and the app's ApplicationData), MONO_IOMAP=all,
 # OBVINEX_STUB_DRIVE (folder of Drive files, named by id: smallfile, bigfile),
 # OBVINEX_LLAMA_SERVER (stand-in llama-server.exe), OBVINEX_STUB_LOG (the stand-in's request log),
-# PATH with a folder of NAME.exe links (python.exe, gcc.exe, …) for CodeRunner in front,
+# PATH with a folder of NAME.exe links (python.exe, gcc.exe, powershell.exe, …) for CodeRunner in front, NO_COLOR=1,
 # MONO_CONFIG (Mono's config, with kernel32's GlobalMemoryStatusEx and GetSystemTimes mapped to stubs/kernel32).
 # Set WITH_STUBS_KEEP=1 to keep the temp folder afterwards.
 set -euo pipefail
@@ -101,9 +101,16 @@ entry() { printf '\t\t<dllentry dll="%s" name="%s" target="%s"/>\n' "$STUB_TMP/l
 awk -v add="$(entry GlobalMemoryStatusEx; entry GetSystemTimes)" '{ print } /<dllmap dll="i:kernel32.dll">/ { print add }' \
     /etc/mono/config > "$STUB_TMP/mono-config"
 
+# ---- PowerShell for CodeRunner's powershell.exe: the NuGet global tool, installed once into stubs/bin/
+PWSH="$ROOT/stubs/bin/powershell/pwsh"
+if [ ! -x "$PWSH" ]; then
+    dotnet tool install --tool-path "$(dirname "$PWSH")" PowerShell --version 7.6.10 >/dev/null
+fi
+
 # ---- a Windows-style PATH for CodeRunner: it splits PATH at ';' and looks for NAME.exe, so a folder
 # of NAME.exe links to this machine's interpreters and compilers goes first, before ';' and ':'
-# (Mono and the shell split at ':' and still find everything else).
+# (Mono and the shell split at ':' and still find everything else; CodeRunner passes powershell.exe
+# bare to Process.Start, which Mono looks up in the ':' entries, so the folder stands there too).
 WINPATH="$STUB_TMP/winpath"
 mkdir -p "$WINPATH"
 for pair in python:python3 node:node gcc:gcc g++:g++ java:java php:php ruby:ruby go:go; do
@@ -111,7 +118,9 @@ for pair in python:python3 node:node gcc:gcc g++:g++ java:java php:php ruby:ruby
     if [ "${pair%%:*}" = python ]; then exe=$("$exe" -c 'import sys; print(sys.executable)'); fi
     ln -s "$(readlink -f "$exe")" "$WINPATH/${pair%%:*}.exe"
 done
-export PATH="$WINPATH;:$PATH"
+ln -s "$PWSH" "$WINPATH/powershell.exe"
+export PATH="$WINPATH;:$WINPATH:$PATH"
+export NO_COLOR=1   # RunForm shows the output as it comes: pwsh writes its errors in ANSI colours otherwise
 
 # ---- run COMMAND
 unset no_proxy NO_PROXY

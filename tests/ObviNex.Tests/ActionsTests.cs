@@ -131,6 +131,15 @@ public class ActionsTests
         var sw = Stopwatch.StartNew();
         CodeRunner.Run("python", "while True: pass", put, () => sw.ElapsedMilliseconds > 800, new Process[1]);
         Assert.Contains("! — Зогсоолоо —", lines);
+
+        lines.Clear();
+        Assert.Equal(0, CodeRunner.Run("powershell", "Write-Output 'нэг'; 2+3", put, () => false, new Process[1]));
+        Assert.Equal(new[] { "нэг", "5" }, lines);
+        lines.Clear();
+        Assert.Equal(1, CodeRunner.Run("powershell", "Write-Output a; throw 'муу'", put, () => false, new Process[1]));
+        Assert.Equal("a", lines[0]);
+        Assert.Contains(lines, l => l.StartsWith("! Exception: "));
+        Assert.Contains(lines, l => l.StartsWith("! ") && l.EndsWith("| муу"));
         Assert.Equal("Дэмжигдээгүй хэл.", CodeRunner.Missing("cobol"));
     }
 
@@ -140,12 +149,12 @@ public class ActionsTests
         MainForm f = Ui.Ready();
         try
         {
-            Ui.Send(f, "```eltenix-file\nnotes/a.txt\nсайн\n```\n```eltenix-open\nhttps://example.org\n```\n```python\nprint(1)\n```");
+            Ui.Send(f, "```eltenix-file\nnotes/a.txt\nсайн\n```\n```eltenix-open\nhttps://example.org\n```\n```python\nprint(1)\n```\n```eltenix-cmd\nWrite-Output hi; 2+3\n```");
             ChatView view = Ui.Get<ChatView>(f, "view");
             using (var bmp = new Bitmap(view.Width, view.Height))
             using (Graphics g = Graphics.FromImage(bmp))
                 Ui.Call(view, "OnPaint", new PaintEventArgs(g, view.ClientRectangle));
-            int file = CodeIndex(f, 1, 0), open = CodeIndex(f, 1, 1), py = CodeIndex(f, 1, 2);
+            int file = CodeIndex(f, 1, 0), open = CodeIndex(f, 1, 1), py = CodeIndex(f, 1, 2), cmd = CodeIndex(f, 1, 3);
             List<string> ids = Ui.Get<List<Hot>>(view, "hot").Select(h => h.Id).ToList();
             Assert.Contains("ax:1:" + file, ids);
             Assert.Contains("ax:1:" + open, ids);
@@ -154,6 +163,14 @@ public class ActionsTests
 
             Assert.Equal("Файл үүсгэх эрх унтраалттай байна.\nТохиргоо → AI эрх хэсгээс асаана уу.", Ui.Answer(() => Ui.Call(f, "OnView", "ax:1:" + file), DialogResult.OK));
             Assert.Equal("Компьютер удирдах эрх унтраалттай байна.\nТохиргоо → AI эрх хэсгээс асаана уу.", Ui.Answer(() => Ui.Call(f, "OnView", "ax:1:" + open), DialogResult.OK));
+            Assert.Equal("Компьютер удирдах эрх унтраалттай байна.\nТохиргоо → AI эрх хэсгээс асаана уу.", Ui.Answer(() => Ui.Call(f, "OnView", "ax:1:" + cmd), DialogResult.OK));
+            Ui.Get<Settings>(f, "cfg").AllowPc = true;
+            Ui.Call(f, "OnView", "ax:1:" + cmd);
+            RunForm run = Application.OpenForms.OfType<RunForm>().Single();
+            Label status = Ui.Get<Label>(run, "status");
+            Assert.True(Ui.Wait(() => status.Text.StartsWith("Амжилттай дууслаа")), status.Text);
+            Assert.Equal("hi\n5\n", Ui.Get<RichTextBox>(run, "outBox").Text);
+            run.Close();
             // With the permission on, AgentRun goes on to its workspace check; that check is written
             // for Windows paths ("\\"), so under Mono it refuses every path.
             Ui.Get<Settings>(f, "cfg").AllowFiles = true;
