@@ -13,32 +13,41 @@ typedef struct {
              ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
 } MEMORYSTATUSEX;
 
-/* The value in kB of "Name:" in a /proc file, in bytes; 0 when missing. */
-static uint64_t field(const char *file, const char *name)
+/* Reads a /proc file into buf behind a '\n', so that every line starts after one; 0 when it can't. */
+static int slurp(const char *file, char *buf, size_t size)
 {
-    char line[256];
-    unsigned long long kb = 0;
-    size_t n = strlen(name);
     FILE *f = fopen(file, "r");
     if (!f) return 0;
-    while (fgets(line, sizeof line, f))
-        if (strncmp(line, name, n) == 0 && line[n] == ':') { sscanf(line + n + 1, "%llu", &kb); break; }
+    buf[0] = '\n';
+    buf[1 + fread(buf + 1, 1, size - 2, f)] = 0;
     fclose(f);
+    return 1;
+}
+
+/* The value in kB of the line "Name:" in text that slurp read, in bytes; 0 when missing. */
+static uint64_t field(const char *text, const char *name)
+{
+    char key[64];
+    unsigned long long kb = 0;
+    const char *p;
+    snprintf(key, sizeof key, "\n%s:", name);
+    if ((p = strstr(text, key))) sscanf(p + strlen(key), "%llu", &kb);
     return (uint64_t)kb * 1024;
 }
 
 int GlobalMemoryStatusEx(MEMORYSTATUSEX *s)
 {
-    uint64_t total = field("/proc/meminfo", "MemTotal"), avail = field("/proc/meminfo", "MemAvailable");
-    uint64_t swap = field("/proc/meminfo", "SwapTotal"), swapFree = field("/proc/meminfo", "SwapFree");
-    if (!s || s->dwLength != sizeof *s || total == 0) return 0;
+    char mem[8192], self[8192];
+    if (!s || s->dwLength != sizeof *s || !slurp("/proc/meminfo", mem, sizeof mem)) return 0;
+    uint64_t total = field(mem, "MemTotal"), avail = field(mem, "MemAvailable");
+    if (total == 0) return 0;
     s->dwMemoryLoad = (uint32_t)((total - avail) * 100 / total);
     s->ullTotalPhys = total;
     s->ullAvailPhys = avail;
-    s->ullTotalPageFile = total + swap;          /* Windows' commit limit: memory plus page file */
-    s->ullAvailPageFile = avail + swapFree;
-    s->ullTotalVirtual = (uint64_t)1 << 47;      /* the user-mode address space of x64 */
-    s->ullAvailVirtual = s->ullTotalVirtual - field("/proc/self/status", "VmSize");
+    s->ullTotalPageFile = total + field(mem, "SwapTotal");     /* Windows' commit limit: memory plus page file */
+    s->ullAvailPageFile = avail + field(mem, "SwapFree");
+    s->ullTotalVirtual = (uint64_t)1 << 47;                     /* the user-mode address space of x64 */
+    s->ullAvailVirtual = s->ullTotalVirtual - (slurp("/proc/self/status", self, sizeof self) ? field(self, "VmSize") : 0);
     s->ullAvailExtendedVirtual = 0;
     return 1;
 }
