@@ -79,6 +79,7 @@ gguf bigfile 3145704   # 3 MiB in all: gets Drive's virus-scan page first
 
 # ---- start the stand-in on a free port (the program binds port 0 and prints the one it got)
 LOG="$STUB_TMP/cloud.log"
+: >"$STUB_TMP/cloud.out"
 mono "$CLOUD" 0 "$STUB_TMP/leaf.pfx" stub "$DRIVE" "$LLAMA" 1048576 >"$STUB_TMP/cloud.out" 2>"$LOG" &
 CLOUD_PID=$!
 PORT=
