@@ -212,6 +212,7 @@ internal partial class Chats
                 // adjacent bubbles of the same author, and files as text the model then "read".
                 bool queued = ch.Msgs.Count > 0 && ch.Msgs[ch.Msgs.Count - 1].Role == "user"
                     && ch.Msgs[ch.Msgs.Count - 1].Text == "<queued>";
+                if (queued) ch.Msgs.RemoveAt(ch.Msgs.Count - 1);
                 ch.Msgs = Collapse(ch.Msgs);
                 if (queued)
                 {

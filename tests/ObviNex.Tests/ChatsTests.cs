@@ -61,6 +61,7 @@ public class ChatsTests
         Assert.Equal("c1", r.Active);           // a missing active id falls back to the first chat
         List<Msg> m = r.Items[0].Msgs;
         Assert.Equal("<think>z</think>\n\nreasoning", m[1].Text);
+        Assert.Equal(3, m.Count);               // the queued marker is kept once, not added again
         Assert.Equal("<queued>", m[m.Count - 1].Text);
         Assert.Equal("user", m[m.Count - 1].Role);
     }
