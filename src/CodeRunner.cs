@@ -161,9 +161,9 @@ internal static class CodeRunner {
         // timeoutSec 60, the kill comes after the wait passes 60000 ms.
         while (!p.WaitForExit(200)) {
             waited += 200;
-            if (cancelled()) { try { p.Kill(); } catch { } output("— Зогсоолоо —", true); break; }
+            if (cancelled()) { KillTree(p); output("— Зогсоолоо —", true); break; }
             if (waited > timeoutSec * 1000) {
-                try { p.Kill(); } catch { }
+                KillTree(p);
                 output("— " + timeoutSec + " секундээс хэтэрсэн тул зогсоолоо —", true);
                 break;
             }
@@ -174,7 +174,21 @@ internal static class CodeRunner {
         int code = -1;
         // A killed or failed process can leave ExitCode unreadable, in which case -1 is returned.
         try { code = p.ExitCode; } catch { }
+        p.Dispose();
         return code;
+    }
+
+    // Kills the process together with every process it started (taskkill /T), so that the child
+    // of a launcher (go run, py, cmd) cannot outlive it and hold the output pipes open. Kill alone
+    // is the fallback.
+    public static void KillTree(Process p) {
+        try {
+            ProcessStartInfo si = new ProcessStartInfo("taskkill.exe", "/T /F /PID " + p.Id);
+            si.UseShellExecute = false;
+            si.CreateNoWindow = true;
+            using (Process k = Process.Start(si)) k.WaitForExit(5000);
+        } catch { }
+        try { p.Kill(); } catch { }
     }
 
     public static string WorkDir() {

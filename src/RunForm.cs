@@ -104,11 +104,11 @@ internal class RunForm : Form {
         // so they take the top edge and the Fill control gets the space below them.
         divp.SendToBack(); top.SendToBack();
 
-        // Closing sets cancel and also kills the process directly, so a long-running child does
-        // not outlive the window.
+        // Closing sets cancel and also kills the process and those it started directly, so a
+        // long-running child does not outlive the window.
         FormClosing += delegate {
             cancel = true;
-            try { if (holder[0] != null && !holder[0].HasExited) holder[0].Kill(); } catch { }
+            try { if (holder[0] != null && !holder[0].HasExited) CodeRunner.KillTree(holder[0]); } catch { }
         };
         // Starts from Shown so that the handle exists before BeginInvoke is called from the worker
         // thread.

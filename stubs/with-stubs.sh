@@ -10,7 +10,7 @@
 # XDG_CONFIG_HOME (temp folder: Mono's trust store and the app's ApplicationData), MONO_IOMAP=all,
 # OBVINEX_STUB_DRIVE (folder of Drive files, named by id: smallfile, bigfile),
 # OBVINEX_LLAMA_SERVER (stand-in llama-server.exe), OBVINEX_STUB_LOG (the stand-in's request log),
-# PATH with a folder of NAME.exe links (python.exe, gcc.exe, powershell.exe, …) for CodeRunner in front, NO_COLOR=1,
+# PATH with a folder of NAME.exe links (python.exe, gcc.exe, powershell.exe, taskkill.exe, …) for CodeRunner in front, NO_COLOR=1,
 # MONO_CONFIG (Mono's config, with kernel32's GlobalMemoryStatusEx and GetSystemTimes mapped to stubs/kernel32).
 # Set WITH_STUBS_KEEP=1 to keep the temp folder afterwards.
 set -euo pipefail
@@ -120,6 +120,7 @@ for pair in python:python3 node:node gcc:gcc g++:g++ java:java php:php ruby:ruby
     ln -s "$(readlink -f "$exe")" "$WINPATH/${pair%%:*}.exe"
 done
 ln -s "$PWSH" "$WINPATH/powershell.exe"
+ln -s "$ROOT/stubs/taskkill/taskkill.sh" "$WINPATH/taskkill.exe"   # CodeRunner.KillTree's taskkill.exe
 export PATH="$WINPATH;:$WINPATH:$PATH"
 export NO_COLOR=1   # RunForm shows the output as it comes: pwsh writes its errors in ANSI colours otherwise
 

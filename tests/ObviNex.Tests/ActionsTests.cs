@@ -131,6 +131,13 @@ public class ActionsTests
         var sw = Stopwatch.StartNew();
         CodeRunner.Run("python", "while True: pass", put, () => sw.ElapsedMilliseconds > 800, new Process[1]);
         Assert.Contains("! — Зогсоолоо —", lines);
+        // A child that the snippet starts, as a launcher does, holds the output open: stopping ends it too.
+        sw.Restart();
+        var held = new System.Threading.Thread(() => CodeRunner.Run("python",
+            "import subprocess, sys\nsubprocess.Popen([sys.executable, '-c', 'import time; time.sleep(300)'])\nwhile True: pass",
+            put, () => sw.ElapsedMilliseconds > 800, new Process[1])) { IsBackground = true };
+        held.Start();
+        Assert.True(held.Join(20000), "the stopped run did not return");
 
         lines.Clear();
         Assert.Equal(0, CodeRunner.Run("powershell", "Write-Output 'нэг'; 2+3", put, () => false, new Process[1]));
