@@ -259,11 +259,12 @@ internal class ModelStoreForm : Form {
             } catch (Exception ex) {
                 err = ex.Message;
             }
+            // A DlPercent of -1 tells Stats that no download is running. It is set here, not in the
+            // callback below, which never runs once the dialog has closed.
+            Stats.DlPercent = -1;
             try {
                 BeginInvoke((MethodInvoker)delegate() {
                     downloading = false;
-                    // A DlPercent of -1 tells Stats that no download is running.
-                    Stats.DlPercent = -1;
                     r.Bar.Visible = false;
                     r.Pct.Text = "";
                     // A row counts as installed only when the download ended without error or
