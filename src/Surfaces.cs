@@ -113,7 +113,8 @@ class Sidebar:Surface{
         // Clips rows and the empty-state art to the list band so partly scrolled rows cannot paint
         // over the caption or the model panel; the height is kept at least 0 for very short
         // windows.
-        g.SetClip(new Rectangle(0,lt,w-1,Math.Max(0,lb-lt)));
+        Rectangle band=new Rectangle(0,lt,w-1,Math.Max(0,lb-lt));
+        g.SetClip(band);
         if(Chats.Count==0){
             // Places the empty-state art a third of the way down the band, but never more than 90
             // scaled pixels below its top.
@@ -126,8 +127,8 @@ class Sidebar:Surface{
         int hi=HoverIndex();
         for(int i=0;i<Chats.Count;i++){
             int y=lt+i*rowH-scroll;
-            // Skips rows wholly outside the band; rows cut by its edges are still drawn and
-            // registered, so their hit rectangle can reach beyond the clip.
+            // Skips rows wholly outside the band; rows cut by its edges are still drawn, and only
+            // their part inside the band is registered as a hit rectangle.
             if(y+rowH<lt||y>lb)continue;
             Rectangle row=new Rectangle(pad,y,iw,rowH-D(2));
             bool sel=Chats[i]==Current;
@@ -139,14 +140,14 @@ class Sidebar:Surface{
             int textR=row.Width-D(28)-(rh?D(28):0);
             TextRenderer.DrawText(g,Chats[i].Title,sel?Th.UiB:Th.Ui,new Rectangle(row.X+D(16),row.Y,textR,row.Height),sel?Th.FG:Th.SUB,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
             // The row's hit area must be added before its delete box so the box wins in HitId.
-            hot.Add(new Hot(row,"chat:"+i));
+            hot.Add(new Hot(Rectangle.Intersect(row,band),"chat:"+i));
             if(rh){ // hover-only delete ✕
                 Rectangle x=new Rectangle(row.Right-D(32),row.Y+D(4),D(26),row.Height-D(8));
                 bool xh=hover=="del:"+i;
                 if(xh)Gfx.Fill(g,Th.HOVER2,x,D(8));
                 float cx=x.X+x.Width/2f,cy2=x.Y+x.Height/2f,d=D(4);
                 using(Pen p=new Pen(xh?Th.FG:Th.MUTED,1.6f)){p.StartCap=LineCap.Round;p.EndCap=LineCap.Round;g.DrawLine(p,cx-d,cy2-d,cx+d,cy2+d);g.DrawLine(p,cx-d,cy2+d,cx+d,cy2-d);}
-                hot.Add(new Hot(x,"del:"+i));
+                hot.Add(new Hot(Rectangle.Intersect(x,band),"del:"+i));
             }
         }
         g.ResetClip();
