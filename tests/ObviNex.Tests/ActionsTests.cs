@@ -217,6 +217,7 @@ public class ActionsTests
     {
         string data = Ui.Fresh();
         MainForm f = Ui.Start();
+        TypingSound.Enabled = true;     // as MainForm set it from the saved setting, before Ui.Start turned it off
         try
         {
             Assert.True(Ui.Handle(d => d is SettingsForm, () => Ui.Call(f, "ShowSettings"), d =>

@@ -118,6 +118,11 @@ static class Ui
     {
         if (s != null) s.Save(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObviNex", "settings.json"));
         var f = new MainForm();
+        // The typing sound stays off in the tests. Mono's SoundPlayer starts a looping sound on a pool
+        // thread, and a loop that starts after Stop (a reply that ends within milliseconds) never ends:
+        // with no sound card it spins a core, and it blocks the unload of the test domain, so the test
+        // run never finishes.
+        TypingSound.Enabled = false;
         f.Show();
         Pump(300);
         return f;
