@@ -81,11 +81,11 @@ internal partial class Chats
             {
                 // Files ride along in the bubble but never enter the conversation sent back to the model.
                 string add = "";
-                // A prompt section after the last Scan.PHDR is moved below the attachment
-                // placeholders. This only happens when no Scan.PSEP follows it; if none is present
-                // both indexes are -1 and nothing moves.
-                int h = t.LastIndexOf(Scan.PHDR);
-                if (h > t.LastIndexOf(Scan.PSEP)) { add = t.Substring(h); t = t.Substring(0, h); }
+                // A prompt section after the last Tags.PromptOpen is moved below the attachment
+                // placeholders. This only happens when no Tags.PromptClose follows it; if none is
+                // present both indexes are -1 and nothing moves.
+                int h = t.LastIndexOf(Tags.PromptOpen);
+                if (h > t.LastIndexOf(Tags.PromptClose)) { add = t.Substring(h); t = t.Substring(0, h); }
                 List<string> lines = new List<string>();
                 foreach (Att a in m.Atts) lines.Add("[Хавсаргасан файл: " + a.Name + "]");
                 t = (string.Join("\n", lines.ToArray()) + "\n\n" + t + (add.Length == 0 ? "" : "\n" + add)).Trim();
@@ -184,21 +184,21 @@ internal partial class Chats
                             if (a.Name.Length == 0) continue;
                             at.Add(a);
                         }
-                    // A checkpoint is one stored string (see Screen.StreamText): when it ended with an
+                    // A checkpoint is one stored string (see MainForm.Generate): when it ended with an
                     // unfinished <think> tag, re-detect the type here so a resumed chat keeps bubbling
                     // instead of dumping its reasoning as a normal message.
-                    int[] kp = Shared.PendingKeep(text2);
+                    int[] kp = Pending.Found(text2);
                     // Either an unclosed think tag whose text is still a prefix of the pending
                     // markers, or a think block that ends exactly at the close tag or is followed
                     // by such a prefix, splits into a placeholder think message followed by the
                     // remaining text. The substring of 7 removes the "<think>" tag.
                     if (text2.StartsWith("<think>"))
                     {
-                        int e = text2.IndexOf(Scan.OTAG), k = 0;
+                        int e = text2.IndexOf(Tags.ThinkClose), k = 0;
                         if (e < 0)
-                            while (k < kp.Length && Shared.StartsP(kp[k], kp.Length - k, text2, false)) k++;
-                        else if (e + Scan.OTAG.Length >= text2.Length || k < kp.Length
-                            && Shared.StartsP(kp[k], kp.Length - k, text2.Substring(e + Scan.OTAG.Length), false))
+                            while (k < kp.Length && Pending.StartsWith(kp[k], kp.Length - k, text2, false)) k++;
+                        else if (e + Tags.ThinkClose.Length >= text2.Length || k < kp.Length
+                            && Pending.StartsWith(kp[k], kp.Length - k, text2.Substring(e + Tags.ThinkClose.Length), false))
                             k = 1;
                         if (k > 0)
                         {

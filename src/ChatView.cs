@@ -23,7 +23,7 @@ internal class ChatView : Surface
     public event Action<string> Command;
     public Func<string, bool> CanApply;
 
-    // ---- state pushed by Screen ----
+    // ---- state pushed by MainForm ----
     public string State = "nomodel";                // loading|ready|error|downloading|noserver|nomodel
     public string Detail = "";
     public int Progress;                            // 0..100 for downloading
