@@ -140,12 +140,12 @@ internal static class CodeRunner {
         p.StartInfo = si;
         // This counts characters, not bytes, and stdout and stderr share it. After about 400000
         // characters both streams go quiet, though the process keeps running.
-        int bytes = 0;
+        int chars = 0;
         p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) {
-            if (e.Data != null && bytes < 400000) { bytes += e.Data.Length; output(e.Data, false); }
+            if (e.Data != null && chars < 400000) { chars += e.Data.Length; output(e.Data, false); }
         };
         p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) {
-            if (e.Data != null && bytes < 400000) { bytes += e.Data.Length; output(e.Data, true); }
+            if (e.Data != null && chars < 400000) { chars += e.Data.Length; output(e.Data, true); }
         };
         // holder is filled right after Start so that the form's closing handler can kill the
         // process before Exec returns.

@@ -425,8 +425,8 @@ class MainForm : Form
         // Өмнөх суулгалтын _N2 → _N0.2 шилжилт
         try
         {
-            string legacy = Path.Combine(d, "EltenixAi_N2.gguf"), bad = Path.Combine(d, "EltenixAi_N0.2.gguf");
-            if (File.Exists(legacy) && !File.Exists(bad)) File.Move(legacy, bad);
+            string legacy = Path.Combine(d, "EltenixAi_N2.gguf"), current = Path.Combine(d, "EltenixAi_N0.2.gguf");
+            if (File.Exists(legacy) && !File.Exists(current)) File.Move(legacy, current);
         }
         catch { }
         return d;
@@ -1147,14 +1147,14 @@ class MainForm : Form
         {
             f.ShowDialog(this);
             if (!f.AskAi) return;
-            Att nq = new Att();
-            nq.FilePath = f.FilePath;
-            nq.Name = f.DisplayName;
-            nq.Content = f.Content;
-            nq.Size = Encoding.UTF8.GetByteCount(nq.Content);
-            if (nq.FilePath.Length > 0)
-                comp.Atts.RemoveAll(new Predicate<Att>(delegate (Att x) { return x.FilePath == nq.FilePath; }));
-            comp.Atts.Add(nq);
+            Att edited = new Att();
+            edited.FilePath = f.FilePath;
+            edited.Name = f.DisplayName;
+            edited.Content = f.Content;
+            edited.Size = Encoding.UTF8.GetByteCount(edited.Content);
+            if (edited.FilePath.Length > 0)
+                comp.Atts.RemoveAll(new Predicate<Att>(delegate (Att x) { return x.FilePath == edited.FilePath; }));
+            comp.Atts.Add(edited);
             comp.AttsChanged();
             SendText(f.Instruction);
         }
@@ -1173,8 +1173,8 @@ class MainForm : Form
         if (a.FilePath.Length > 0 && File.Exists(a.FilePath))
         {
             string err;
-            Att nq = Files.Read(a.FilePath, out err);
-            if (nq != null) text = nq.Content;
+            Att fresh = Files.Read(a.FilePath, out err);
+            if (fresh != null) text = fresh.Content;
         }
         OpenEditor(a.FilePath, text, a.Name);
     }
@@ -1520,16 +1520,16 @@ class MainForm : Form
 
         List<object> payload = new List<object>();
         payload.Add(Util.MakeMsg("system", (cfg.System ?? "").Trim() + CodeHint + AgentHint()));
-        int target_i = chat.Msgs.Count - 2;
-        int start = Math.Max(0, target_i - 12);
-        if ((target_i - start) % 2 != 0) start++;
+        int userIdx = chat.Msgs.Count - 2;
+        int start = Math.Max(0, userIdx - 12);
+        if ((userIdx - start) % 2 != 0) start++;
         int budget = api != null ? 200000 : Math.Max(3000, (cfg.Ctx - cfg.MaxTokens - 700) * 2);
         bool truncated = false;
         Dictionary<int, string> blocks = new Dictionary<int, string>();
-        for (int i = target_i; i >= start; i--)
+        for (int i = userIdx; i >= start; i--)
         {
             if (chat.Msgs[i].Role == "user" && chat.Msgs[i].Atts.Count > 0)
-                blocks[i] = FilesBlock(chat.Msgs, i, target_i + 1, ref budget, ref truncated);
+                blocks[i] = FilesBlock(chat.Msgs, i, userIdx + 1, ref budget, ref truncated);
         }
         for (int i = start; i < chat.Msgs.Count - 1; i++)
         {

@@ -41,9 +41,9 @@ internal class ModelStoreForm : Form {
         Graphics g = e.Graphics;
         Gfx.Smooth(g);
         Logo.Draw(g, new RectangleF(D(28), D(22), D(40), D(40)), -1f);
-        using (Pen peen = new Pen(Th.DIV, 2f)) {
-            g.DrawLine(peen, 0, divTop, ClientSize.Width, divTop);
-            g.DrawLine(peen, 0, divBottom, ClientSize.Width, divBottom);
+        using (Pen pen = new Pen(Th.DIV, 2f)) {
+            g.DrawLine(pen, 0, divTop, ClientSize.Width, divTop);
+            g.DrawLine(pen, 0, divBottom, ClientSize.Width, divBottom);
         }
     }
 

@@ -258,8 +258,8 @@ class StatusView : Surface
         r = new Rectangle(r.X, r.Y, r.Width, h);
         CardBox(g, r);
 
-        double totalGb, freeGb; float memPct;
-        Sys.Ram(out totalGb, out freeGb, out memPct);
+        double totalGb, usedGb; float memPct;
+        Sys.Ram(out totalGb, out usedGb, out memPct);
         double avail = Sys.AvailGb();
         double disk = Sys.DiskFreeGb();
         int cores = Environment.ProcessorCount;
@@ -329,7 +329,7 @@ class StatusView : Surface
         TextRenderer.DrawText(g, m.Desc, Th.Tiny, new Rectangle(r.X + D(28), r.Y + D(30), r.Width - D(40), D(18)), Th.MUTED, TkLeft | TextFormatFlags.VerticalCenter);
     }
 
-    static int[] Sc(string id, bool adv)
+    static int[] Scores(string id, bool adv)
     {
         // Any id other than "n01" gets the second score set.
         return id == "n01" ? (adv ? BenchAdv1 : BenchBasic1) : (adv ? BenchAdv2 : BenchBasic2);
@@ -382,8 +382,8 @@ class StatusView : Surface
         string[] rn = new string[14];
         double[] va = new double[14];
         double[] vb = new double[14];
-        int[] aBasic = Sc(A.Id, false), aAdv = Sc(A.Id, true);
-        int[] bBasic = Sc(B.Id, false), bAdv = Sc(B.Id, true);
+        int[] aBasic = Scores(A.Id, false), aAdv = Scores(A.Id, true);
+        int[] bBasic = Scores(B.Id, false), bAdv = Scores(B.Id, true);
         rn[0] = "Дундаж · энгийн 5 асуулт"; va[0] = Avg(aBasic); vb[0] = Avg(bBasic);
         rn[1] = "Дундаж · ахисан 5 үзүүлэлт"; va[1] = Avg(aAdv); vb[1] = Avg(bAdv);
         for (int i = 0; i < 5; i++) { rn[2 + i] = BenchBasic[i]; va[2 + i] = aBasic[i]; vb[2 + i] = bBasic[i]; }
@@ -571,12 +571,12 @@ class StatusView : Surface
         var lastRows = new List<string[]>();
         foreach (string line in Stats.LogLines())
         {
-            // A log line is split at its first double space into action and detail; with none, the
-            // whole line goes into the detail column.
+            // A log line is split at its first double space into time and text; with none, the
+            // whole line goes into the text column.
             int sp = line.IndexOf("  ");
-            string ac = sp > 0 ? line.Substring(0, sp) : "";
-            string md = sp > 0 ? line.Substring(sp + 2) : line;
-            lastRows.Add(new string[] { ac, md });
+            string time = sp > 0 ? line.Substring(0, sp) : "";
+            string text = sp > 0 ? line.Substring(sp + 2) : line;
+            lastRows.Add(new string[] { time, text });
             // Only the first ten log lines are shown.
             if (lastRows.Count >= 10) break;
         }

@@ -164,13 +164,13 @@ class Sidebar:Surface{
         TextRenderer.DrawText(g,StateText,Th.Tiny,new Rectangle(panel.X+D(36),panel.Y+D(32),panel.Width-D(46),D(18)),Th.MUTED,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
         hot.Add(new Hot(panel,"model"));
         // "Status" row with chart icon; highlighted while selected.
-        Rectangle loadRow=new Rectangle(pad,h-D(108),iw,D(40));
+        Rectangle statusRow=new Rectangle(pad,h-D(108),iw,D(40));
         bool srh=hover=="status";
-        if(StatusOn){Gfx.Fill(g,Th.SEL,loadRow,D(12));Gfx.Fill(g,Th.FG,new Rectangle(loadRow.X+D(3),loadRow.Y+D(10),D(3),loadRow.Height-D(20)),D(2));}
-        else if(srh){Gfx.Fill(g,Th.HOVER,loadRow,D(12));}
-        Ico.Draw(g,"chart",loadRow.X+D(27),loadRow.Y+loadRow.Height/2f,D(8),StatusOn?Th.FG:Th.SUB,1.6f);
-        TextRenderer.DrawText(g,"Status",StatusOn?Th.UiB:Th.Ui,new Rectangle(loadRow.X+D(48),loadRow.Y,loadRow.Width-D(54),loadRow.Height),StatusOn?Th.FG:Th.SUB,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
-        hot.Add(new Hot(loadRow,"status"));
+        if(StatusOn){Gfx.Fill(g,Th.SEL,statusRow,D(12));Gfx.Fill(g,Th.FG,new Rectangle(statusRow.X+D(3),statusRow.Y+D(10),D(3),statusRow.Height-D(20)),D(2));}
+        else if(srh){Gfx.Fill(g,Th.HOVER,statusRow,D(12));}
+        Ico.Draw(g,"chart",statusRow.X+D(27),statusRow.Y+statusRow.Height/2f,D(8),StatusOn?Th.FG:Th.SUB,1.6f);
+        TextRenderer.DrawText(g,"Status",StatusOn?Th.UiB:Th.Ui,new Rectangle(statusRow.X+D(48),statusRow.Y,statusRow.Width-D(54),statusRow.Height),StatusOn?Th.FG:Th.SUB,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
+        hot.Add(new Hot(statusRow,"status"));
         // Settings gear row.
         Rectangle setRow=new Rectangle(pad,h-D(56),iw,D(40));
         bool sh=hover=="settings";
