@@ -182,7 +182,7 @@ class Composer : Surface {
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
         Gfx.Smooth(g); g.Clear(Th.BG);
-        Rectangle card = Card(); float r = Math.Min((float)D(26), card.Height / 2f);
+        Rectangle card = Card(); float r = Math.Min(D(26), card.Height / 2f);
 
         // light shadow
         for (int i = 5; i >= 1; i--)

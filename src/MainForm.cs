@@ -224,7 +224,7 @@ class MainForm : Form
         stat.TokText = Stats.TotalTokens.ToString("N0");
         stat.UpText = Fmt.Dur(DateTime.Now - Stats.Started);
 
-        float[] cpu = Stats.Copy(Stats.Cpu); Stats.Copy(Stats.Ram); float[] mem = Stats.Copy(Stats.Mem);
+        float[] cpu = Stats.Copy(Stats.Cpu); float[] mem = Stats.Copy(Stats.Mem);
         stat.CpuText = (cpu.Length > 0 ? cpu[cpu.Length - 1] : 0f).ToString("0") + " %";
         double tot, used; float pct; Sys.Ram(out tot, out used, out pct);
         stat.RamText = pct.ToString("0") + " %  ·  " + used.ToString("0.0") + " / " + tot.ToString("0.0") + " ГБ";
@@ -690,11 +690,10 @@ class MainForm : Form
         }
         foreach (EltenixModel m in EltenixConfig.Models)
         {
-            EltenixModel mm = m;
-            string p = Path.Combine(ModelsDir(), mm.FileName);
+            string p = Path.Combine(ModelsDir(), m.FileName);
             if (File.Exists(p))
             {
-                ToolStripMenuItem it = new ToolStripMenuItem(mm.Name + "  ·  суулгасан");
+                ToolStripMenuItem it = new ToolStripMenuItem(m.Name + "  ·  суулгасан");
                 it.Checked = api == null && modelPath == p;
                 it.Click += delegate { LoadModel(p); };
                 cm.Items.Add(it);
@@ -704,11 +703,10 @@ class MainForm : Form
         cm.Items.Add(Menus.Header("API ХОЛБОЛТ"));
         foreach (ApiProfile ap in cfg.Apis)
         {
-            ApiProfile x = ap;
-            string label = x.Name + (x.Model.Length > 0 ? "  ·  " + x.Model : "  (тохируулаагүй)");
+            string label = ap.Name + (ap.Model.Length > 0 ? "  ·  " + ap.Model : "  (тохируулаагүй)");
             ToolStripMenuItem it = new ToolStripMenuItem(label);
-            it.Checked = api != null && api.Id == x.Id;
-            it.Click += delegate { if (x.Key.Length > 0 && x.Model.Length > 0) UseApi(x, true); else ManageApis(); };
+            it.Checked = api != null && api.Id == ap.Id;
+            it.Click += delegate { if (ap.Key.Length > 0 && ap.Model.Length > 0) UseApi(ap, true); else ManageApis(); };
             cm.Items.Add(it);
         }
         ToolStripMenuItem man = new ToolStripMenuItem("API түлхүүр / загвар тохируулах…");

@@ -97,18 +97,15 @@ internal class ModelStoreForm : Form {
             Panel card = new Panel();
             card.BackColor = Th.BG;
             card.SetBounds(P, y, innerW, cardH);
-            // Copies are captured so that each card's paint handler refers to its own model and
-            // panel.
-            Panel cardRef = card; EltenixModel bmRef = m;
             card.Paint += delegate(object s, PaintEventArgs e) {
                 Gfx.Smooth(e.Graphics);
                 // The "n02" model gets a darker, thicker border and a "ШИНЭ" badge placed just
                 // after its name, whose width is measured in the Brand font.
-                Gfx.Stroke(e.Graphics, bmRef.Id == "n02" ? Th.FG : Th.LINE, new RectangleF(0, 0, cardRef.Width, cardRef.Height), D(14), bmRef.Id == "n02" ? 1.4f : 1f);
-                if (bmRef.Id == "n02") {
-                    int tw = Gfx.Width(bmRef.Name, Th.Brand);
+                Gfx.Stroke(e.Graphics, m.Id == "n02" ? Th.FG : Th.LINE, new RectangleF(0, 0, card.Width, card.Height), D(14), m.Id == "n02" ? 1.4f : 1f);
+                if (m.Id == "n02") {
+                    int tw = Gfx.Width(m.Name, Th.Brand);
                     Rectangle badge = new Rectangle(D(20) + tw + D(10), D(19), D(54), D(20));
-                    Gfx.Fill(e.Graphics, Th.FG, (RectangleF)badge, D(10));
+                    Gfx.Fill(e.Graphics, Th.FG, badge, D(10));
                     TextRenderer.DrawText(e.Graphics, "ШИНЭ", Th.Tiny, badge, Th.INV, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
             };
@@ -122,8 +119,7 @@ internal class ModelStoreForm : Form {
 
             r.Btn = Gfx.FlatButton("Татах", true);
             r.Btn.SetBounds(innerW - D(20) - btnW, D(16), btnW, D(42));
-            Row rr = r;
-            r.Btn.Click += delegate { OnBtn(rr); };
+            r.Btn.Click += delegate { OnBtn(r); };
             card.Controls.Add(r.Btn);
 
             r.Pct = Lbl(card, "", Th.Tiny, Th.SUB, innerW - D(20) - D(240), D(66), D(240));
@@ -134,11 +130,11 @@ internal class ModelStoreForm : Form {
             r.Bar.Visible = false;
             r.Bar.Paint += delegate(object s, PaintEventArgs e) {
                 Gfx.Smooth(e.Graphics);
-                Gfx.Fill(e.Graphics, Th.LINE, new RectangleF(0, 0, rr.Bar.Width, rr.Bar.Height), D(4));
+                Gfx.Fill(e.Graphics, Th.LINE, new RectangleF(0, 0, r.Bar.Width, r.Bar.Height), D(4));
                 // The filled part is clamped to 0–100% and never narrower than D(8), so a
                 // just-started download still shows a visible rounded stub.
-                int w = Math.Max(D(8), rr.Bar.Width * Math.Max(0, Math.Min(100, rr.Percent)) / 100);
-                Gfx.Fill(e.Graphics, Th.FG, new RectangleF(0, 0, w, rr.Bar.Height), D(4));
+                int w = Math.Max(D(8), r.Bar.Width * Math.Max(0, Math.Min(100, r.Percent)) / 100);
+                Gfx.Fill(e.Graphics, Th.FG, new RectangleF(0, 0, w, r.Bar.Height), D(4));
             };
             card.Controls.Add(r.Bar);
 

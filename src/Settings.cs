@@ -106,8 +106,8 @@ internal class Settings
 			if (o == null) return s;
 
 			Func<string, string> gs = k => o.TryGetValue(k, out var v) && v != null ? v.ToString() : null;
-			Func<string, int?> gi = k => o.TryGetValue(k, out var v) && v != null ? Convert.ToInt32(v) : (int?)null;
-			Func<string, bool?> gb = k => o.TryGetValue(k, out var v) && v != null ? Convert.ToBoolean(v) : (bool?)null;
+			Func<string, int?> gi = k => o.TryGetValue(k, out var v) && v != null ? Convert.ToInt32(v) : null;
+			Func<string, bool?> gb = k => o.TryGetValue(k, out var v) && v != null ? Convert.ToBoolean(v) : null;
 
 			if (gs("system") is string sys) s.System = sys;
 			if (o.TryGetValue("temp", out var vt) && vt != null) s.Temp = Convert.ToDouble(vt);

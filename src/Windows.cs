@@ -311,8 +311,7 @@ internal class ApiForm : Form {
         Rectangle mk = new Rectangle(r.X + D(12), r.Y + (r.Height - D(34)) / 2, D(34), D(34));
         Gfx.Fill(g, Brand[k], mk, D(17));
         TextRenderer.DrawText(g, Letter[k], Th.UiB, mk, Color.White, Flg | TextFormatFlags.HorizontalCenter);
-        string name = a.Name;
-        TextRenderer.DrawText(g, name, Th.UiB, new Rectangle(r.X + D(56), r.Y + D(8), r.Width - D(64), D(20)), Th.FG, Flg);
+        TextRenderer.DrawText(g, a.Name, Th.UiB, new Rectangle(r.X + D(56), r.Y + D(8), r.Width - D(64), D(20)), Th.FG, Flg);
         bool has = a.Key.Length > 0;
         Gfx.Dot(g, r.X + D(62), r.Y + D(38), 3.5f, has ? Th.OK : Th.OFF, false);
         TextRenderer.DrawText(g, has ? "Түлхүүр байгаа" : "Түлхүүр байхгүй", Th.Tiny, new Rectangle(r.X + D(72), r.Y + D(29), r.Width - D(80), D(18)), Th.MUTED, Flg);
