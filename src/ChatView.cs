@@ -794,15 +794,15 @@ internal class ChatView : Surface
     {
         string[] keys = { "Ctrl+N", "Ctrl+O", "Ctrl+B", "Esc" };
         string[] acts = { "Шинэ чат", "Файл", "Самбар", "Зогсоох" };
-        int[] wk = new int[4], wa = new int[4];
+        int[] wk = new int[keys.Length], wa = new int[keys.Length];
         int total = 0;
         int gap = Surface.D(20);
-        for (int i = 0; i < 4; i++) { wk[i] = Gfx.Width(keys[i], Th.Tiny) + Surface.D(14); wa[i] = Gfx.Width(acts[i], Th.Tiny); total += wk[i] + Surface.D(8) + wa[i]; }
-        total += gap * 3;
+        for (int i = 0; i < keys.Length; i++) { wk[i] = Gfx.Width(keys[i], Th.Tiny) + Surface.D(14); wa[i] = Gfx.Width(acts[i], Th.Tiny); total += wk[i] + Surface.D(8) + wa[i]; }
+        total += gap * (keys.Length - 1);
         if (total > Width - Surface.D(24)) return;                 // narrow window: chips say it all
         int x = cx - total / 2;
         int h = Surface.D(22);
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < keys.Length; i++)
         {
             Rectangle kr = new Rectangle(x, y, wk[i], h);
             Gfx.Fill(g, Th.SIDE, kr, Surface.D(7));

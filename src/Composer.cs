@@ -70,9 +70,9 @@ class Composer : Surface {
         // The text row is never lower than 58, so an empty box keeps room for the round buttons,
         // which are 38 high plus 10 margins.
         int rows = Math.Max(D(58), text + D(34)) + ChipsH(width);
-        // The 12 adds the card's padding on both sides, matching Card(), which takes 2 * PadX from
+        // This adds the card's padding on both sides, matching Card(), which takes 2 * PadX from
         // the height.
-        return rows + D(12);
+        return rows + D(2 * PadX);
     }
     /// <summary>
     /// Resized goes first so the host can change this control's height before the inner box is

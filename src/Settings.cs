@@ -58,7 +58,7 @@ internal class Settings
 		};
 
 		var list = new List<ApiProfile>();
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < kinds.Length; i++)
 		{
 			ApiProfile old = null;
 			foreach (var a in Apis)

@@ -520,13 +520,13 @@ class StatusView : Surface
         string[] labels = { "Төлөв", "Бичих хурд", "Нийт токен", "Ажилласан хугацаа" };
         string[] vals = { StateText, TpsText, TokText, UpText };
         Color[] accents = { Th.OK, Th.A1, Th.A2, Th.A3 };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < labels.Length; i++)
         {
             int cx = i % cols, cy = i / cols;
             Tile(g, new Rectangle(x + cx * (tw + gap), y + cy * (th + gap), tw, th), labels[i], vals[i], accents[i], i == 0, StateDot);
         }
         // Ceiling division over the tile rows: 4 tiles in 2 columns take 2 rows.
-        y += (4 + cols - 1) / cols * (th + gap) + D(6);
+        y += (labels.Length + cols - 1) / cols * (th + gap) + D(6);
 
         int gw = wide ? 2 : 1;
         int chw = (w - gap * (gw - 1)) / gw;
